@@ -34,6 +34,9 @@ namespace MathCmd
                     continue;
                 }
                 
+                // A blank line compiles to no operations at all, so it only shows the prompt again.
+                if (expression.Trim().Length == 0) continue;
+                
                 // The prefix test runs before the switch, so any input beginning with "describe",
                 // even "describex", is never evaluated as an expression.
                 if (expression.StartsWith("describe"))

@@ -33,7 +33,8 @@ namespace Evmevan.StArc
 			ERR_LVL_NONE,		// Throw exception on any error
 			ERR_LVL_FN_COLL,	// Initialization has auto variable logic on functions, can allow them to be undefined initially, do not complain later
 			ERR_LVL_VAR,		// Allow undefined variables to be made on the fly (adds future binding overhead to processor but allows for one-time evaluations)
-			ERR_LVL_FNCT		// Allow undefined functions to be made on the fly (defaulting function pointer to end of operation array)
+			ERR_LVL_FNCT,		// Allow undefined functions to be made on the fly (defaulting function pointer to end of operation array)
+			ERR_LVL_MAX			// Upper bound; every real level is below it
 		}
 
 		// Error Messages

@@ -300,7 +300,7 @@ namespace Evmevan.StArc {
 		/// <param name="funcName">Input string</param>
 		/// <param name="libName">Destination for library name</param>
 		/// <returns>True if something was found</returns>
-		public static bool ParseLibraryDotName(string funcName, string libName) {
+		public static bool ParseLibraryDotName(ref string funcName, ref string libName) {
 			int where = funcName.IndexOf('.');
 			// A dot at position 0 or no dot at all counts as not found.
 			if (where > 0) {

@@ -82,6 +82,7 @@ namespace Evmevan.StArc {
 					// the delimiter is not the last character.
 					if ("=<>".IndexOf(expression[index]) >= 0 && expression[index + 1] == '=' || expression[index] == '<' && expression[index + 1] == '>') ++index;
 					++index;					
+					token = expression.Substring(begin, index - begin);
 				} else {
 					if (Char.IsDigit(expression[index]) || expression[index] == '.') {
 						tokenType = TokenTypeEnum.NUMBER;

@@ -68,11 +68,6 @@ namespace Evmevan.StArc
 
         public bool MoveToNextSiblingElement()
         {
-            if (this.Depth == this.currentDepth && this.NodeType == XmlNodeType.Element)
-            {
-                this.currentDepth = this.Depth;
-                return true;
-            }
             while (this.Read() && (this.Depth >= this.currentDepth))
             {
                 if (this.Depth == this.currentDepth && this.NodeType == XmlNodeType.Element)
