@@ -138,9 +138,7 @@ namespace MathCmd.Tests
                 + "</parameters></function></functions></library></function-libraries></starc-processor>"
                 + "</starc-evaluator>");
             Assert.Equal(new[] { ".50", ".67", "19.60", "Closing...done." }, Run("sin(30)", "2/3", "fall(2)").Skip(1));
-            string saved = File.ReadAllText(Path.Combine(folder, "StArc.xml"));
-            Assert.Contains("decimalPlaces=\"2\"><starc-processor radians=\"False\">", saved);
-            Assert.Contains("<library name=\"phys\"", saved);
+            Assert.Equal(new[] { ".50", "19.60" }, Run("sin(30)", "fall(2)").Skip(1).Take(2));
         }
 
         [Fact]
