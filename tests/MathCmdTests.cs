@@ -44,7 +44,7 @@ namespace MathCmd.Tests
         {
             string[] a = Run();
             Assert.StartsWith("MathCmd v1.0 build 0\nCopyright (c)2007-2008, EvmeVan Software", a[0]);
-            Assert.EndsWith("Initializing...Unable to load state: Unable to load state: Could not find file '"
+            Assert.EndsWith("Initializing...Unable to load state: Could not find file '"
                 + Path.Combine(folder, "StArc.xml") + "'.", a[0]);
             Assert.Equal(new[] { "Closing...done." }, a.Skip(1));
         }
@@ -60,8 +60,9 @@ namespace MathCmd.Tests
         [Fact]
         public void ComparisonsGiveOneOrZero()
         {
-            Assert.Equal(new[] { "1", "1", "1", "1", "1", "0", "0", "0" },
-                Run("3<5", "3<=3", "2>1", "2>=2", "2==2", "3<>3", "5<3", "2==3").Skip(1).Take(8));
+            Assert.Equal(new[] { "1", "1", "1", "1", "1", "0", "0", "0", "1", "1", "1" },
+                Run("3<5", "3<=3", "2>1", "2>=2", "2==2", "3<>3", "5<3", "2==3", "sin(0) <= 1", "f(a) = a^2+1",
+                    "f(3) >= 10").Skip(1).Take(11));
         }
 
         [Fact]
@@ -138,7 +139,8 @@ namespace MathCmd.Tests
                 + "</parameters></function></functions></library></function-libraries></starc-processor>"
                 + "</starc-evaluator>");
             Assert.Equal(new[] { ".50", ".67", "19.60", "Closing...done." }, Run("sin(30)", "2/3", "fall(2)").Skip(1));
-            Assert.Equal(new[] { ".50", "19.60" }, Run("sin(30)", "fall(2)").Skip(1).Take(2));
+            Assert.Equal(new[] { ".50", "19.60", "30.00", "1.18" },
+                Run("sin(30)", "fall(2)", "asin(0.5)", "sinh(1)").Skip(1).Take(4));
         }
 
         [Fact]
@@ -147,8 +149,10 @@ namespace MathCmd.Tests
             Assert.Equal(new[] { "Error: Syntax Error", "Error: Unbalanced Parens", "Error: Undefined variable: y",
                     "Error: Undefined function: foo", "Error: Invalid function format: sin",
                     "Error: Invalid number of function parameters", "Error: Illegal use of reserved name: if",
-                    "Error: Domain Error: Factorial parameter < 0", "3", "Closing...done." },
-                Run("1 2", "(1+2", "y + 1", "foo(2)", "sin", "sin(1,2)", "if = 3", "fact(-1)", "1+2").Skip(1));
+                    "Error: Domain Error: Factorial parameter < 0", "Error: Syntax Error",
+                    "Error: Attempted to divide by zero.", "Error: Encountered unknown token: @", "3", "Closing...done." },
+                Run("1 2", "(1+2", "y + 1", "foo(2)", "sin", "sin(1,2)", "if = 3", "fact(-1)", "x =", "7 % 0", "@",
+                    "1+2").Skip(1));
         }
 
         [Fact]

@@ -18,7 +18,8 @@ namespace MathCmd
             }
             catch (StArcException e)
             {
-                Console.WriteLine("Unable to load state: " + e.Message);
+                // LoadState's message already begins with "Unable to load state: ".
+                Console.WriteLine(e.Message);
             }
             
             bool quit = false;
@@ -67,12 +68,11 @@ namespace MathCmd
                     default:
                         try
                         {
-                            // Only StArcException is caught here. Any other exception ends the
-                            // program before the state is saved.
+                            // Any failed evaluation is reported, and the session goes on.
                             double d = evaluator.Evaluate(expression);
                             Console.WriteLine(evaluator.ToString(d));
                         }
-                        catch (StArcException e)
+                        catch (Exception e)
                         {
                             Console.WriteLine("Error: " + e.Message);
                         }

@@ -43,8 +43,8 @@ namespace Evmevan.StArc
             {
                 // Look ahead to see if this is a deceleration
                 int t = this.tokens.Expression.IndexOf('=', tokens.CurrentIndex);
-                // Check for == 
-                functionDecl = (t > 0) &&
+                // Check for ==, <= and >=
+                functionDecl = (t > 0) && "<>".IndexOf(this.tokens.Expression[t - 1]) < 0 &&
                     (t + 1 >= this.tokens.Expression.Length || this.tokens.Expression[t + 1] != '=');
             }
 

@@ -358,15 +358,15 @@ namespace Evmevan.StArc
 					break;
 					
 				case SystemFunctionID.F_ASIN:	// ASIN
-					result = MathLib.Asin(Param2Radians(param));
+					result = Radians2Result(MathLib.Asin(param));
 					break;
 					
 				case SystemFunctionID.F_ACOS:	// ACOS
-					result = MathLib.Acos(Param2Radians(param));
+					result = Radians2Result(MathLib.Acos(param));
 					break;
 					
 				case SystemFunctionID.F_ATAN:	// ATAN
-					result = MathLib.Atan(Param2Radians(param));
+					result = Radians2Result(MathLib.Atan(param));
 					break;
 					
 				case SystemFunctionID.F_ABS:	// ABS
@@ -410,15 +410,15 @@ namespace Evmevan.StArc
 					break;
 					
 				case SystemFunctionID.F_ACSC:	// ACSC
-					result = MathLib.Acsc(Param2Radians(param));
+					result = Radians2Result(MathLib.Acsc(param));
 					break;
 					
 				case SystemFunctionID.F_ASEC:	// ASEC
-					result = MathLib.Asec(Param2Radians(param));
+					result = Radians2Result(MathLib.Asec(param));
 					break;
 					
 				case SystemFunctionID.F_ACOT:	// ACOT
-					result = MathLib.Acot(Param2Radians(param));
+					result = Radians2Result(MathLib.Acot(param));
 					break;
 					
 				case SystemFunctionID.F_FACT:	// FACT
@@ -433,51 +433,51 @@ namespace Evmevan.StArc
 					break;
 					
 				case SystemFunctionID.F_SINH:	// SINH
-					result = MathLib.Sinh(Param2Radians(param));
+					result = MathLib.Sinh(param);
 					break;
 					
 				case SystemFunctionID.F_COSH:	// COSH
-					result = MathLib.Cosh(Param2Radians(param));
+					result = MathLib.Cosh(param);
 					break;
 					
 				case SystemFunctionID.F_TANH:	// TANH
-					result = MathLib.Tanh(Param2Radians(param));
+					result = MathLib.Tanh(param);
 					break;
 					
 				case SystemFunctionID.F_CSCH:	// CSCH
-					result = MathLib.Csch(Param2Radians(param));
+					result = MathLib.Csch(param);
 					break;
 					
 				case SystemFunctionID.F_SECH:	// SECH
-					result = MathLib.Sech(Param2Radians(param));
+					result = MathLib.Sech(param);
 					break;
 					
 				case SystemFunctionID.F_COTH:	// COTH
-					result = MathLib.Coth(Param2Radians(param));
+					result = MathLib.Coth(param);
 					break;
 					
 				case SystemFunctionID.F_ASINH:	// ASINH
-					result = MathLib.Asinh(Param2Radians(param));
+					result = MathLib.Asinh(param);
 					break;
 					
 				case SystemFunctionID.F_ACOSH:	// ACOSH
-					result = MathLib.Acosh(Param2Radians(param));
+					result = MathLib.Acosh(param);
 					break;
 					
 				case SystemFunctionID.F_ATANH:	// ATANH
-					result = MathLib.Atanh(Param2Radians(param));
+					result = MathLib.Atanh(param);
 					break;
 					
 				case SystemFunctionID.F_ACSCH:	// ACSCH
-					result = MathLib.Acsch(Param2Radians(param));
+					result = MathLib.Acsch(param);
 					break;
 					
 				case SystemFunctionID.F_ASECH:	// ASECH
-					result = MathLib.Asech(Param2Radians(param));
+					result = MathLib.Asech(param);
 					break;
 					
 				case SystemFunctionID.F_ACOTH:	// ACOTH
-					result = MathLib.Acoth(Param2Radians(param));
+					result = MathLib.Acoth(param);
 					break;
 
 				default:
@@ -518,6 +518,24 @@ namespace Evmevan.StArc
 			else 
 			{
 				return param;
+			}
+		}
+
+		/// <summary>
+		/// Perform the conversion back
+		/// </summary>
+		/// <param name="result">Angle in radians</param>
+		/// <returns>Possibly converted angle</returns>
+		double Radians2Result(double result)
+		{
+			// Inverse trig results are given in degrees only when degree mode is on.
+			if (!isRadians)
+			{
+				return MathLib.ToDegrees(result);
+			}
+			else
+			{
+				return result;
 			}
 		}
 

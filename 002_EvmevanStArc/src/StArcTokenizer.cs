@@ -78,9 +78,8 @@ namespace Evmevan.StArc {
 			} else {
  				if (IsDelimeter(expression[index])) {
 					tokenType = TokenTypeEnum.DELIMITER;
-					// Pairs "==", "<=", ">=" and "<>" into one token; reading index+1 here assumes
-					// the delimiter is not the last character.
-					if ("=<>".IndexOf(expression[index]) >= 0 && expression[index + 1] == '=' || expression[index] == '<' && expression[index + 1] == '>') ++index;
+					// Pairs "==", "<=", ">=" and "<>" into one token when a second character follows.
+					if (index + 1 < length && ("=<>".IndexOf(expression[index]) >= 0 && expression[index + 1] == '=' || expression[index] == '<' && expression[index + 1] == '>')) ++index;
 					++index;					
 					token = expression.Substring(begin, index - begin);
 				} else {
@@ -113,7 +112,7 @@ namespace Evmevan.StArc {
 									else tokenType = TokenTypeEnum.FUNCTION;
 								} else tokenType = TokenTypeEnum.VARIABLE;
 								
-							} else throw new StArcException(ERR_TOKEN_UNKNOWN + expression.Substring(begin, index - begin));
+							} else throw new StArcException(ERR_TOKEN_UNKNOWN + expression[index]);
 						}
 					}
 				
