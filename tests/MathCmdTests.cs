@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -76,8 +77,8 @@ namespace MathCmd.Tests
         [Fact]
         public void VariablesAndResult()
         {
-            Assert.Equal(new[] { "5", "10", "10", "result = 10\nx = 5" },
-                Run("x = 5", "2x", "result", "variables").Skip(1).Take(4));
+            Assert.Equal(new[] { "5", "10", "10", "result = 10\nx = 5", "Error: Syntax Error" },
+                Run("x = 5", "2x", "result", "variables", "x 2x").Skip(1).Take(5));
         }
 
         [Fact]
@@ -93,9 +94,9 @@ namespace MathCmd.Tests
         public void DeleteVariablesAndFunctions()
         {
             Assert.Equal(new[] { "5", "1", "1", "Error: Undefined variable: x", "1", "Error: Undefined function: h",
-                    "Error: Variable doesn't exist: q", "Error: Function doesn't exist: q" },
-                Run("x = 5", "h() = 42", "delete x", "x", "delete h()", "h()", "delete q", "delete q()")
-                    .Skip(1).Take(8));
+                    "Error: Variable doesn't exist: q", "Error: Function doesn't exist: q", "1", "2" },
+                Run("x = 5", "h() = 42", "delete x", "x", "delete h()", "h()", "delete q", "delete q()",
+                    "delete result", "1+1").Skip(1).Take(10));
         }
 
         [Fact]
@@ -120,11 +121,21 @@ namespace MathCmd.Tests
         [Fact]
         public void NextStartRestoresTheSession()
         {
-            Run("x = 5", "describe x as the x var", "f(a) = a^2+x", "describe f as note", "quit");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("1,5", Run("x = 5", "describe x as the x var", "f(a) = a^2+x", "describe f as note",
+                    "y = 1.5", "quit")[5]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.True(File.Exists(Path.Combine(folder, "StArc.xml")));
             string[] a = Run("variables", "functions", "describe x", "describe f", "f(2)", "exit", "1");
             Assert.EndsWith("Initializing...done.", a[0]);
-            Assert.Equal(new[] { "result = 1\nx = 5", "f(a) = a^2+x", "x: the x var", "f(a) = a^2+x: note", "9",
+            Assert.Equal(new[] { "result = 1.5\nx = 5\ny = 1.5", "f(a) = a^2+x", "x: the x var", "f(a) = a^2+x: note", "9",
                     "Closing...done." },
                 a.Skip(1));
         }
@@ -139,8 +150,8 @@ namespace MathCmd.Tests
                 + "</parameters></function></functions></library></function-libraries></starc-processor>"
                 + "</starc-evaluator>");
             Assert.Equal(new[] { ".50", ".67", "19.60", "Closing...done." }, Run("sin(30)", "2/3", "fall(2)").Skip(1));
-            Assert.Equal(new[] { ".50", "19.60", "30.00", "1.18" },
-                Run("sin(30)", "fall(2)", "asin(0.5)", "sinh(1)").Skip(1).Take(4));
+            Assert.Equal(new[] { ".50", "19.60", "30.00", "45.00", "1.18" },
+                Run("sin(30)", "fall(2)", "asin(0.5)", "acot(1)", "sinh(1)").Skip(1).Take(5));
         }
 
         [Fact]
@@ -150,9 +161,10 @@ namespace MathCmd.Tests
                     "Error: Undefined function: foo", "Error: Invalid function format: sin",
                     "Error: Invalid number of function parameters", "Error: Illegal use of reserved name: if",
                     "Error: Domain Error: Factorial parameter < 0", "Error: Syntax Error",
-                    "Error: Attempted to divide by zero.", "Error: Encountered unknown token: @", "3", "Closing...done." },
+                    "Error: Attempted to divide by zero.", "Error: Encountered unknown token: @", "Error: Syntax Error", "3",
+                    "Closing...done." },
                 Run("1 2", "(1+2", "y + 1", "foo(2)", "sin", "sin(1,2)", "if = 3", "fact(-1)", "x =", "7 % 0", "@",
-                    "1+2").Skip(1));
+                    "1 = 2", "1+2").Skip(1));
         }
 
         [Fact]

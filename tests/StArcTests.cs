@@ -56,6 +56,14 @@ namespace MathCmd.Tests
             Assert.Equal((2.0 / 3).ToString(), evaluator.ToString(2.0 / 3));
             evaluator.DecimalPlaces = 2;
             Assert.Equal(".67", evaluator.ToString(2.0 / 3));
+            evaluator.DecimalPlaces = 0;
+            Assert.Equal("0", evaluator.ToString(0));
+        }
+
+        [Fact]
+        public void VariablesOfOneNameAreOneInAHashSet()
+        {
+            Assert.Contains(new StArcVariable("x", 2.0), new HashSet<StArcVariable> { new StArcVariable("x", 1.0) });
         }
 
         [Fact]

@@ -4,6 +4,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 
 namespace Evmevan.StArc
@@ -337,13 +338,14 @@ namespace Evmevan.StArc
 						}
 						break;
 
-					// Only "==" emits an operation in this branch.
+					// A single '=' is no operator here; assignments are handled in EvalAssign.
 					case '=':
 						if (subOp == '=')
 						{
 							// Equal ("==")
 							resultList.Add(new StArcOperation(StArcProcessor.OperationCode.OP_EQ));
 						}
+						else FatalError(ERR_SYNTAX, 0);
 						break;
 				}
 			}
@@ -554,7 +556,7 @@ namespace Evmevan.StArc
 					break;
 
 				case StArcTokenizer.TokenTypeEnum.NUMBER:	// Is a double
-					resultList.Add((StArcOperation)new StArcOperationDouble(StArcProcessor.OperationCode.OP_PUSH, Convert.ToDouble(token)));
+					resultList.Add((StArcOperation)new StArcOperationDouble(StArcProcessor.OperationCode.OP_PUSH, Convert.ToDouble(token, CultureInfo.InvariantCulture)));
 					GetNextToken();
 					break;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 
@@ -68,7 +69,7 @@ namespace Evmevan.StArc
                 d = Processor.Process(code.ToArray());
             }
 
-            StArcVariable vr = Processor.Variables["result"];
+            StArcVariable vr = GetVariable("result", true);
             vr.Value = d; // Save computed result
             return d;
         }
@@ -141,7 +142,7 @@ namespace Evmevan.StArc
             }
             else
             {
-                numberFormat = "#.";
+                numberFormat = decimalPlaces == 0 ? "0" : "#.";
                 for (int t = 0; t < decimalPlaces; ++t)
                     numberFormat += "0";
             }
@@ -218,7 +219,7 @@ namespace Evmevan.StArc
         public void ToXml(XmlTextWriter xml)
         {
             xml.WriteStartElement("starc-evaluator");
-            xml.WriteAttributeString("decimalPlaces", Convert.ToString(this.DecimalPlaces));
+            xml.WriteAttributeString("decimalPlaces", Convert.ToString(this.DecimalPlaces, CultureInfo.InvariantCulture));
             this.Processor.ToXml(xml);
             xml.WriteEndElement();
         }
@@ -230,7 +231,7 @@ namespace Evmevan.StArc
         {
             if (xml.Name == "starc-evaluator")
             {
-                this.decimalPlaces = Convert.ToInt32(xml.GetAttribute("decimalPlaces"));
+                this.decimalPlaces = Convert.ToInt32(xml.GetAttribute("decimalPlaces"), CultureInfo.InvariantCulture);
                 UpdateNumberFormat();
 
                 if (xml.FirstChild.Name == "starc-processor")

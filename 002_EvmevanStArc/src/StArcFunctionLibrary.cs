@@ -75,16 +75,15 @@ namespace Evmevan.StArc {
 		
 		/// <summary>
 		/// Libraries compare by name only, and only against the exact type, so a subclass is never
-		/// equal; a null argument throws.
+		/// equal.
 		/// </summary>
 		public override bool Equals(object obj) {
-			if(obj.GetType() != typeof(StArcFunctionLibrary)) return false;
+			if(obj == null || obj.GetType() != typeof(StArcFunctionLibrary)) return false;
 			return ((StArcFunctionLibrary)obj).name == this.name;
 		}
 		public override int GetHashCode() {
-			// Hash is per instance, not per name, so two equal libraries can land in different
-			// hash buckets.
-			return base.GetHashCode();
+			// Hash by name, as Equals compares names.
+			return name == null ? 0 : name.GetHashCode();
 		}
 
 		//----------------------------------------------------------
@@ -283,14 +282,14 @@ namespace Evmevan.StArc {
 		}
 
 		/// <summary>
-		/// Equality is by name alone; a null argument throws.
+		/// Equality is by name alone.
 		/// </summary>
 		public override bool Equals(object obj) {
-			return obj.GetType() == typeof(StArcFunction) ? ((StArcFunction)obj).Name == this.name : false;
+			return obj != null && obj.GetType() == typeof(StArcFunction) ? ((StArcFunction)obj).Name == this.name : false;
 		}
 	
 		public override int GetHashCode() {
-			return base.GetHashCode();
+			return name == null ? 0 : name.GetHashCode();
 		}
 
 		/// <summary>

@@ -570,7 +570,7 @@ namespace Evmevan.StArc
 			sysFunctions.Add("cot",		new SystemFunction("cot", SystemFunctionID.F_COT, "Cotangent"));
 			sysFunctions.Add("coth",	new SystemFunction("coth", SystemFunctionID.F_COTH, "Cotangent Hyperbolic"));
 			sysFunctions.Add("csc",		new SystemFunction("csc", SystemFunctionID.F_CSC, "Cosecant"));
-			sysFunctions.Add("csch",	new SystemFunction("csc", SystemFunctionID.F_CSCH, "Cosecant Hyperbolic"));
+			sysFunctions.Add("csch",	new SystemFunction("csch", SystemFunctionID.F_CSCH, "Cosecant Hyperbolic"));
 			sysFunctions.Add("fact",	new SystemFunction("fact", SystemFunctionID.F_FACT, "Factorial"));
 			sysFunctions.Add("floor",	new SystemFunction("floor", SystemFunctionID.F_FLOOR, "Floor"));
 			sysFunctions.Add("log",		new SystemFunction("log", SystemFunctionID.F_LOG, "Logarithm (base 10)"));

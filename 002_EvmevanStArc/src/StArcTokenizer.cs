@@ -49,9 +49,12 @@ namespace Evmevan.StArc {
 		public bool HasNext() { return index < length; }
 
 		public void Putback() {
-			// Only the last token can be put back; the flag resets when the next token is read.
+			// Only the last token can be put back, once; the flag resets when the next token is read.
 			if (prevIndex == -1) throw new StArcException("Can't putback token more than once");
+			// The implicit '*' is the one token that reads no characters, so it is read again.
+			implicitMultiply = index == prevIndex;
 			this.index = prevIndex;
+			prevIndex = -1;
 		}
 
 		public void Reset() {

@@ -3,6 +3,7 @@
 // 
 
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace Evmevan.StArc
@@ -83,12 +84,12 @@ namespace Evmevan.StArc
 		public override bool Equals(object obj)
 		{
 			// Two variables with the same name are equal, whatever their values.
-			return obj.GetType() == typeof(StArcVariable) ? ((StArcVariable)obj).Name == name : false;
+			return obj != null && obj.GetType() == typeof(StArcVariable) ? ((StArcVariable)obj).Name == name : false;
 		}
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return name == null ? 0 : name.GetHashCode();
 		}
 
 		#region Serialization
@@ -101,7 +102,7 @@ namespace Evmevan.StArc
 		{
 			xml.WriteStartElement("variable");
 			xml.WriteAttributeString("name", this.Name);
-			xml.WriteAttributeString("value", Convert.ToString(this.Value));
+			xml.WriteAttributeString("value", Convert.ToString(this.Value, CultureInfo.InvariantCulture));
 			xml.WriteAttributeString("system", Convert.ToString(this.IsSystem));
 			// The <comments> child is written only when Comments is not null.
 			if(this.Comments != null) 
@@ -122,7 +123,7 @@ namespace Evmevan.StArc
 			if (xml.Name == "variable") 
 			{
 				this.name = xml.GetAttribute("name");
-				this.val = Convert.ToDouble(xml.GetAttribute("value"));
+				this.val = Convert.ToDouble(xml.GetAttribute("value"), CultureInfo.InvariantCulture);
 				this.system = Convert.ToBoolean(xml.GetAttribute("system"));
 				// Comments are read only when <comments> is the first child node.
 				if (xml.FirstChild != null && xml.FirstChild.Name == "comments")
