@@ -240,7 +240,7 @@ namespace Evmevan.StArc
 					EvalSeparator();
 
 					// Output store operation
-					resultList.Add((StArcOperation)new StArcOperationString(StArcProcessor.OperationCode.OP_STORE, t));
+					resultList.Add(new StArcOperationString(StArcProcessor.OperationCode.OP_STORE, t));
 
 					// Finished
 					return;
@@ -436,7 +436,7 @@ namespace Evmevan.StArc
 		protected void EvalNegate()
 		{
 			// '\0' means no sign was seen.
-			char op = "\0"[0];
+			char op = NULL_STRING[0];
 
 			// Check for a unary sign
 			if (tokenType == StArcTokenizer.TokenTypeEnum.DELIMITER && token[0] == '+' || token[0] == '-')
@@ -456,7 +456,7 @@ namespace Evmevan.StArc
 			{
 				// Negation is emitted as a multiply by -1 after the operand. "-3" becomes PUSH 3,
 				// PUSH -1, MUL.
-				resultList.Add((StArcOperation)new StArcOperationDouble(StArcProcessor.OperationCode.OP_PUSH, -1.0));
+				resultList.Add(new StArcOperationDouble(StArcProcessor.OperationCode.OP_PUSH, -1.0));
 				resultList.Add(new StArcOperation(StArcProcessor.OperationCode.OP_MUL));
 			}
 		}
@@ -489,7 +489,7 @@ namespace Evmevan.StArc
 				}
 
 				// Push the function call onto the stack
-				resultList.Add((StArcOperation)new StArcOperationDouble(StArcProcessor.OperationCode.OP_SYS, (double)StArcFunctionTable.SystemFunctionID.F_POW));
+				resultList.Add(new StArcOperationDouble(StArcProcessor.OperationCode.OP_SYS, (double)StArcFunctionTable.SystemFunctionID.F_POW));
 			}
 		}
 
@@ -535,7 +535,7 @@ namespace Evmevan.StArc
 					if(token[0] == '$')
 					{
 						// Is an anonymous variable
-						resultList.Add((StArcOperation)new StArcOperationString(StArcProcessor.OperationCode.OP_FETCH, token));
+						resultList.Add(new StArcOperationString(StArcProcessor.OperationCode.OP_FETCH, token));
 						GetNextToken();
 					} 
 					else 
@@ -545,7 +545,7 @@ namespace Evmevan.StArc
 						if (errorLevel >= ErrorLevelEnum.ERR_LVL_VAR || variables.ContainsKey(token))
 						{
 							// Is a named variable
-							resultList.Add((StArcOperation)new StArcOperationString(StArcProcessor.OperationCode.OP_FETCH, token));
+							resultList.Add(new StArcOperationString(StArcProcessor.OperationCode.OP_FETCH, token));
 							GetNextToken();
 						}
 						else
@@ -556,7 +556,7 @@ namespace Evmevan.StArc
 					break;
 
 				case StArcTokenizer.TokenTypeEnum.NUMBER:	// Is a double
-					resultList.Add((StArcOperation)new StArcOperationDouble(StArcProcessor.OperationCode.OP_PUSH, Convert.ToDouble(token, CultureInfo.InvariantCulture)));
+					resultList.Add(new StArcOperationDouble(StArcProcessor.OperationCode.OP_PUSH, Convert.ToDouble(token, CultureInfo.InvariantCulture)));
 					GetNextToken();
 					break;
 
@@ -595,7 +595,7 @@ namespace Evmevan.StArc
 								EvalParens();
 
 								// Push the function call onto the stack
-								resultList.Add((StArcOperation)new StArcOperationDouble(StArcProcessor.OperationCode.OP_SYS, fnID));
+								resultList.Add(new StArcOperationDouble(StArcProcessor.OperationCode.OP_SYS, fnID));
 							}
 							else
 							{
@@ -624,7 +624,7 @@ namespace Evmevan.StArc
 								}
 
 								// Push the function call onto the stack
-								resultList.Add((StArcOperation)new StArcOperationString(StArcProcessor.OperationCode.OP_JSR, fnToken));
+								resultList.Add(new StArcOperationString(StArcProcessor.OperationCode.OP_JSR, fnToken));
 							}
 
 							// Test for too few params
@@ -647,12 +647,12 @@ namespace Evmevan.StArc
 								if (fnID >= 0)
 								{
 									// Just push a system function call onto the stack
-									resultList.Add((StArcOperation)new StArcOperationDouble(StArcProcessor.OperationCode.OP_SYS, fnID));
+									resultList.Add(new StArcOperationDouble(StArcProcessor.OperationCode.OP_SYS, fnID));
 								}
 								else
 								{
 									// Just push a function call onto the stack
-									resultList.Add((StArcOperation)new StArcOperationString(StArcProcessor.OperationCode.OP_JSR, fnToken));
+									resultList.Add(new StArcOperationString(StArcProcessor.OperationCode.OP_JSR, fnToken));
 								}
 							} 
 							else // Error 

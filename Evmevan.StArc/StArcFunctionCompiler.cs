@@ -81,7 +81,7 @@ namespace Evmevan.StArc
             {   // Look for parameters
                 List<string> parameters = new List<string>();
                 this.GetNextToken();
-                while (this.token != ")" && this.token != "\0")
+                while (this.token != ")" && this.token != NULL_STRING)
                 {   // Could be a list of parameters
                     if (parameters.Count > 0)
                     {   // List has at least one element

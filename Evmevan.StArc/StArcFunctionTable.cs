@@ -423,7 +423,7 @@ namespace Evmevan.StArc
 					
 				case SystemFunctionID.F_FACT:	// FACT
 					// The cast to int truncates toward zero. fact(4.7) computes 4! = 24.
-					result = (double)MathLib.Factorial((int)param);
+					result = MathLib.Factorial((int)param);
 					break;
 					
 				case SystemFunctionID.F_POW:	// POW

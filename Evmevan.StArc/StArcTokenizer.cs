@@ -145,9 +145,9 @@ namespace Evmevan.StArc {
 				if (digitShift > 3 && c >= '0' && c <= '9' 
 						|| digitShift > 2 && c >= '0' && c <= '7' 
 						|| digitShift > 0 && c >= '0' && c <= '1' ) {
-					digit = c - 0x30;
+					digit = c - '0';
 				}
-				else if (digitShift > 3 && c >= 'a' && c <= 'f' ) digit = c - 0x61 + 10;
+				else if (digitShift > 3 && c >= 'a' && c <= 'f' ) digit = c - 'a' + 10;
 				else throw new StArcException("Invalid character for numerical constant");
 
 				// Bits are shifted into a 32-bit uint, so values wider than 32 bits silently lose
@@ -175,7 +175,7 @@ namespace Evmevan.StArc {
 		/// </summary>
 		public static bool IsDelimeter(char c) {
 			// Tab and carriage return also split tokens.
-			return DELIMETERS.IndexOf(c) >= 0 || c == 0x09 || c == 0x0D;
+			return DELIMETERS.IndexOf(c) >= 0 || c == '\t' || c == '\r';
 		}
 		
 		/// <summary>
