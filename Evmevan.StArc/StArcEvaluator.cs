@@ -69,8 +69,7 @@ namespace Evmevan.StArc
                 d = Processor.Process(code.ToArray());
             }
 
-            StArcVariable vr = GetVariable("result", true);
-            vr.Value = d; // Save computed result
+            GetVariable("result", true).Value = d; // Save computed result
             return d;
         }
 

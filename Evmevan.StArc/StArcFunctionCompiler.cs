@@ -41,7 +41,7 @@ namespace Evmevan.StArc
 
             if (this.tokenType == StArcTokenizer.TokenTypeEnum.FUNCTION)
             {
-                // Look ahead to see if this is a deceleration
+                // Look ahead to see if this is a declaration
                 int t = this.tokens.Expression.IndexOf('=', tokens.CurrentIndex);
                 // Check for ==, <= and >=
                 functionDecl = (t > 0) && "<>".IndexOf(this.tokens.Expression[t - 1]) < 0 &&
@@ -122,7 +122,7 @@ namespace Evmevan.StArc
         {
             this.resultList.Clear();
             this.errorMessages.Clear();
-            // Part 1: Map parameters to local variables
+            // Map parameters to local variables
             string expression = this.MapParams(fn.Expression, fn.Parameters);
 
             // Run real compiler

@@ -131,10 +131,10 @@ namespace Evmevan.StArc {
 				
 				// Every child node is cast to XmlElement, so a text or comment node between
 				// elements throws an invalid cast.
-				foreach(XmlElement functions in xml.ChildNodes) {
-					if (functions.Name == "functions") ReadFunctionsFromXml(functions);
-					else if (functions.Name == "comments") this.Comments = functions.InnerText;	
-					else throw new StArcException("Invalid element: " + functions.Name);			
+				foreach(XmlElement element in xml.ChildNodes) {
+					if (element.Name == "functions") ReadFunctionsFromXml(element);
+					else if (element.Name == "comments") this.Comments = element.InnerText;	
+					else throw new StArcException("Invalid element: " + element.Name);			
 				}
 			} else throw new StArcException("Invalid element: " + xml.Name);
 		}
@@ -351,10 +351,10 @@ namespace Evmevan.StArc {
 				// default.
 				library = xml.GetAttribute("library");
 				Expression = xml.GetAttribute("expression");
-				foreach(XmlElement parms in xml.ChildNodes) {
-					if (parms.Name == "parameters") ReadParametersFromXml(parms);
-					else if (parms.Name == "comments") this.Comments = parms.InnerText;
-					else throw new StArcException("Invalid element: " + parms.Name);					
+				foreach(XmlElement element in xml.ChildNodes) {
+					if (element.Name == "parameters") ReadParametersFromXml(element);
+					else if (element.Name == "comments") this.Comments = element.InnerText;
+					else throw new StArcException("Invalid element: " + element.Name);					
 				}
 			} else throw new StArcException("Invalid element: " + xml.Name);
 		}

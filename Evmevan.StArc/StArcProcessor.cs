@@ -251,8 +251,7 @@ namespace Evmevan.StArc {
 			// Variables
 			//
 			xml.WriteStartElement("variables");
-			Dictionary<string, StArcVariable> table = this.Variables;
-			foreach (StArcVariable var in table.Values) var.ToXml(xml);
+			foreach (StArcVariable var in this.Variables.Values) var.ToXml(xml);
 
 			xml.WriteEndElement();
 			

@@ -111,9 +111,8 @@ namespace MathCmd
         static void ShowVariables(StArcEvaluator evaluator)
         {
             Console.WriteLine();
-            var d = evaluator.Variables;
             // Prints the values of Variables in its enumeration order.
-            foreach (StArcVariable var in d.Values)
+            foreach (StArcVariable var in evaluator.Variables.Values)
             {
                 Console.WriteLine(var.Name + " = " + var.Value);
             }
@@ -123,8 +122,7 @@ namespace MathCmd
         {
             Console.WriteLine();
             // Only user functions are listed.
-            var d = evaluator.Functions.UserFunctions;
-            foreach (StArcFunction func in d.Values)
+            foreach (StArcFunction func in evaluator.Functions.UserFunctions.Values)
             {
                 Console.WriteLine(func.ToString());
             }
